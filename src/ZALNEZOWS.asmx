@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="ZALNEZOWS.asmx.cs" Class="ZALNEZO.TormeRa" %>
