@@ -20,7 +20,7 @@ namespace ZALNEZO
         public static decimal CostoEnvio_Moneda_Destino = 0M;
         public static int operador = 0;
         public static int pedido = 0;
-        public static string pub = "";
+        public string pub = "";
         public static int Quantity = 0;
         public static int Id_Onix_Gen = 0;
         public static int ShipTo = 1;
@@ -49,11 +49,11 @@ namespace ZALNEZO
         public static string Moneda_Venta = ""; 
         public static decimal CambioProduccion_USD = 0M;
         public static decimal CambioCanal_USD = 0M;
-        public static bool ValidData = false;
-        public static string CountryCanal = "";
-        public static int OutletId = 0;
-        public static int UserID = 0;
-        public static string SoportePub = "";
+        public bool ValidData = false;
+        public string CountryCanal = "";
+        public int OutletId = 0;
+        public int UserID = 0;
+        public string SoportePub = "";
         public DataSet VDO3DSPendigJobs = null;
         public static bool ValidPub = false;
         public static decimal AdicionalFlete = 0M;
@@ -264,7 +264,7 @@ namespace ZALNEZO
                         ValidData = Convert.ToBoolean(myRow["ValidData"].ToString());
                         pub = myRow["pub"].ToString();
                         CountryCanal = myRow["CountryCanal"].ToString();
-                        TormeRa.OutletId = Convert.ToInt32(myRow["OutletId"].ToString());
+                        this.OutletId = Convert.ToInt32(myRow["OutletId"].ToString());
                         UserID = Convert.ToInt32(myRow["UserID"].ToString());
                         SoportePub = myRow["SoportePub"].ToString();
 
@@ -312,7 +312,7 @@ namespace ZALNEZO
                     // Recorro la tabla obteniendo los valores
                     foreach(DataRow myRow in dt.Rows)
                     {
-                        TormeRa.OutletId = Convert.ToInt32(myRow["OutletId"].ToString());
+                        this.OutletId = Convert.ToInt32(myRow["OutletId"].ToString());
                         UserID = Convert.ToInt32(myRow["UserID"].ToString());
                     }
                 }
@@ -396,9 +396,8 @@ namespace ZALNEZO
             myCommand.CommandText = strSQL;
 
             int iId = 0;
-            iId = Convert.ToInt32(myCommand.ExecuteScalar());
-
-            myConnection.Close();
+            try { iId = Convert.ToInt32(myCommand.ExecuteScalar()); }
+            finally { myConnection.Close(); }
 
             return iId;
 
@@ -423,9 +422,8 @@ namespace ZALNEZO
             SqlDataAdapter da = new SqlDataAdapter(myCommand);
 
             DataSet ds = new DataSet();
-            da.Fill(ds, daTableName);
-
-            myConnection.Close();
+            try { da.Fill(ds, daTableName); }
+            finally { myConnection.Close(); }
 
             return ds;
 
@@ -450,7 +448,8 @@ namespace ZALNEZO
 
 
             SqlDataReader myReader = null;
-            myReader = myCommand.ExecuteReader(CommandBehavior.CloseConnection);
+            try { myReader = myCommand.ExecuteReader(CommandBehavior.CloseConnection); }
+            catch { myConnection.Close(); throw; }
 
             return myReader;
 
@@ -469,7 +468,7 @@ namespace ZALNEZO
         public void VDO3XML2File(string LogFilePath, string Texto, bool doOverWrite)
         {
 
-            FileStream fs = new FileStream(LogFilePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
+            FileStream fs = new FileStream(LogFilePath, doOverWrite ? FileMode.Create : FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
             StreamWriter s = new StreamWriter(fs);
             s.WriteLine(Texto);
             s.Flush();
@@ -497,9 +496,8 @@ namespace ZALNEZO
             }
 
             SqlDataAdapter da = new SqlDataAdapter(myCommand);
-            da.Fill(theDataset, daTableName);
-
-            myConnection.Close();
+            try { da.Fill(theDataset, daTableName); }
+            finally { myConnection.Close(); }
 
             return theDataset;
 
