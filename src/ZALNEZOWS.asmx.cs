@@ -233,7 +233,6 @@ namespace ZALNEZO
             strTTLDiff = System.Configuration.ConfigurationManager.AppSettings["TTLDiff"].ToString();
 
             // Declaración de Variables para SP 
-            string[,] ParamArr;
             DataSet ds;
 
             // Declaración de Variebles recupero datos 
@@ -247,11 +246,9 @@ namespace ZALNEZO
                                                     { "@Clave", Password },
                                                     { "@Soporte", SoporteTipo }
                                                     };
-            // Guardo Parámetros
-            ParamArr = ArrParams;
 
             // Llamo al SP
-            ds = VDO3SyncDataAccessSP("BGK_ValidaDatosOutlet", ParamArr, "Outlet");
+            ds = VDO3SyncDataAccessSP("BGK_ValidaDatosOutlet", ArrParams, "Outlet");
 
             if (ds.Tables[0].Rows.Count != 0)
             {
@@ -282,7 +279,6 @@ namespace ZALNEZO
             strTTLDiff = System.Configuration.ConfigurationManager.AppSettings["TTLDiff"].ToString();
 
             // Declaración de Variables para SP 
-            string[,] ParamArr;
             DataSet ds;
 
             // Declaración de Variebles recupero datos 
@@ -298,11 +294,9 @@ namespace ZALNEZO
                                                     { "@Usuario", OutletUserId }, 
                                                     { "@Clave", Password }
                                                     };
-            // Guardo Parámetros
-            ParamArr = ArrParams;
 
             // Llamo al SP
-            ds = VDO3SyncDataAccessSP("BGK_ValidaUsuarios", ParamArr, "Outlet");
+            ds = VDO3SyncDataAccessSP("BGK_ValidaUsuarios", ArrParams, "Outlet");
 
             if (ds.Tables[0].Rows.Count != 0)
             {
